@@ -1,0 +1,32 @@
+using System;
+using System.Linq;
+
+namespace WDDiscoveryMonitor
+{
+    internal class ArgumentsParser
+    {
+        public DiscoveryData Parse(string[] args)
+        {
+            if (args.Length < 4)
+            {
+                throw new ArgumentException("Invalid arguments count. There must be 3 arguments provided");
+            }
+
+            var result = new DiscoveryData
+            {
+                Pid = int.Parse(args[0]),
+                MonitorFilePath = args[1],
+                WorkingDir = args[2],
+                StartCommand = args[3],
+                WDDeviceAgentTaskName = args[4]
+
+            };
+            var StartCommandArgs = new string[args.Length - 4];
+
+            Array.Copy(args, 4, StartCommandArgs, 0, StartCommandArgs.Length);
+            result.StartCommandArgs = StartCommandArgs.ToArray();
+
+            return result;
+        }
+    }
+}
