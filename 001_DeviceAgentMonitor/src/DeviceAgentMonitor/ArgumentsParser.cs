@@ -7,9 +7,9 @@ namespace WDDiscoveryMonitor
     {
         public DiscoveryData Parse(string[] args)
         {
-            if (args.Length < 4)
+            if (args.Length < 5)
             {
-                throw new ArgumentException("Invalid arguments count. There must be 3 arguments provided");
+                throw new ArgumentException("Invalid arguments count. There must be 5 arguments provided");
             }
 
             var result = new DiscoveryData
@@ -21,9 +21,9 @@ namespace WDDiscoveryMonitor
                 WDDeviceAgentTaskName = args[4]
 
             };
-            var StartCommandArgs = new string[args.Length - 4];
+            var StartCommandArgs = new string[args.Length - 5];
 
-            Array.Copy(args, 4, StartCommandArgs, 0, StartCommandArgs.Length);
+            Array.Copy(args, 5, StartCommandArgs, 0, StartCommandArgs.Length);
             result.StartCommandArgs = StartCommandArgs.ToArray();
 
             return result;

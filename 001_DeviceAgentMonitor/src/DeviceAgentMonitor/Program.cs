@@ -16,15 +16,20 @@ namespace WDDiscoveryMonitor
             try
             {
 
+                Console.CancelKeyPress += Console_CancelKeyPress;
                 var ap = new ArgumentsParser();
                 var parsedArgs = ap.Parse(args);
                 Thread td1 = new Thread(() => deviceAgentMonitorProc(parsedArgs.MonitorFilePath, parsedArgs.WDDeviceAgentTaskName));
+                td1.IsBackground = true;
                 td1.Start();
                 Log($"Running with params: {parsedArgs.Pid}, {parsedArgs.MonitorFilePath}, {parsedArgs.StartCommand}, {string.Join(" ", parsedArgs.StartCommandArgs)}");
                 var parentProcess = Process.GetProcessById(parsedArgs.Pid);
                 if (parentProcess != null)
                 {
-                    parentProcess.WaitForExit();
+                    while (!parentProcess.HasExited)
+                    {
+                        Thread.Sleep(200);
+                    }
                     td1.Abort();
                 }
 
@@ -51,6 +56,7 @@ namespace WDDiscoveryMonitor
 
         private static void Log(string message)
         {
+            Console.WriteLine(message);
         }
 
         static void deviceAgentMonitorProc(string MonitorFilePath, string WDDeviceAgentTaskName)
@@ -70,7 +76,10 @@ namespace WDDiscoveryMonitor
                             Process parentProcess = Process.GetProcessById(theprocess.Id);
                             if (parentProcess != null)
                             {
-                                parentProcess.WaitForExit();
+                                while (!parentProcess.HasExited)
+                                {
+                                    System.Threading.Thread.Sleep(200);
+                                }
                             }
 
                             if (File.Exists(MonitorFilePath))
