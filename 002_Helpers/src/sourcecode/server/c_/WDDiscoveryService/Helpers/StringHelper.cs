@@ -16,8 +16,8 @@ namespace WDDiscoveryService.Helpers
     {
         #region [Fields]
         const short SECRET_LENGTH = 32;
-        const short SIGNATURE_LEN = 2;
-        const short HASH_START_INDEX = 3;
+        const short SIGNATURE_LEN = 8;
+        const short HASH_START_INDEX = 9;
         const string AUTHENTICATION_KEY = "Authentication";
         const string NONCE_KEY = "Nonce";
         const string SIGNATURE_ID_CHECK = "DALMEVIA";
