@@ -55,7 +55,6 @@ namespace Tests
         {
             string agent = Path.Combine(dir, "DALMEVIA Device Agent");
             File.Copy("/bin/sleep", agent);
-            Process.Start("chmod", "+x \"" + agent + "\"").WaitForExit();
             Process agentProcess = Process.Start(agent, "2");
             Process parent = Process.Start("sleep", "4");
             RunMonitor(parent.Id.ToString(), monitorFile, dir, "/bin/true", "my task");
