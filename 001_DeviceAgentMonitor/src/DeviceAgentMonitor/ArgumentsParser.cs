@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace WDDiscoveryMonitor
 {
@@ -24,7 +23,7 @@ namespace WDDiscoveryMonitor
             var StartCommandArgs = new string[args.Length - 5];
 
             Array.Copy(args, 5, StartCommandArgs, 0, StartCommandArgs.Length);
-            result.StartCommandArgs = StartCommandArgs.ToArray();
+            result.StartCommandArgs = StartCommandArgs;
 
             return result;
         }

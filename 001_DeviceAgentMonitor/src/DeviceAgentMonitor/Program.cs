@@ -17,11 +17,11 @@ namespace WDDiscoveryMonitor
             {
 
                 Console.CancelKeyPress += Console_CancelKeyPress;
-                var ap = new ArgumentsParser();
-                var parsedArgs = ap.Parse(args);
-                Thread td1 = new Thread(() => deviceAgentMonitorProc(parsedArgs.MonitorFilePath, parsedArgs.WDDeviceAgentTaskName));
-                td1.IsBackground = true;
-                td1.Start();
+                var argumentsParser = new ArgumentsParser();
+                var parsedArgs = argumentsParser.Parse(args);
+                Thread deviceAgentMonitorThread = new Thread(() => deviceAgentMonitorProc(parsedArgs.MonitorFilePath, parsedArgs.WDDeviceAgentTaskName));
+                deviceAgentMonitorThread.IsBackground = true;
+                deviceAgentMonitorThread.Start();
                 Log($"Running with params: {parsedArgs.Pid}, {parsedArgs.MonitorFilePath}, {parsedArgs.StartCommand}, {string.Join(" ", parsedArgs.StartCommandArgs)}");
                 var parentProcess = Process.GetProcessById(parsedArgs.Pid);
                 if (parentProcess != null)
@@ -30,7 +30,7 @@ namespace WDDiscoveryMonitor
                     {
                         Thread.Sleep(200);
                     }
-                    td1.Abort();
+                    deviceAgentMonitorThread.Abort();
                 }
 
                 if (File.Exists(parsedArgs.MonitorFilePath))
@@ -69,16 +69,16 @@ namespace WDDiscoveryMonitor
         
                     try
                     {
-                        if (theprocess.ProcessName.ToString().ToLower() == AppName.ToLower())
+                        if (theprocess.ProcessName.ToLower() == AppName.ToLower())
                         {
                             string startArgs = " /Run /TN \"" + (WDDeviceAgentTaskName ?? string.Empty).Replace("\"", string.Empty) + "\"";
 
-                            Process parentProcess = Process.GetProcessById(theprocess.Id);
-                            if (parentProcess != null)
+                            Process deviceAgentProcess = Process.GetProcessById(theprocess.Id);
+                            if (deviceAgentProcess != null)
                             {
-                                while (!parentProcess.HasExited)
+                                while (!deviceAgentProcess.HasExited)
                                 {
-                                    System.Threading.Thread.Sleep(200);
+                                    Thread.Sleep(200);
                                 }
                             }
 
@@ -106,7 +106,7 @@ namespace WDDiscoveryMonitor
                 }
 
                 Log("Device Agent not found. Sleep 200 MS");
-                System.Threading.Thread.Sleep(200);
+                Thread.Sleep(200);
             }
         }
     }
