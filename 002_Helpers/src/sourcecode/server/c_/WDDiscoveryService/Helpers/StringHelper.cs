@@ -149,7 +149,7 @@ namespace WDDiscoveryService.Helpers
         }
 
         #endregion
-        #region [HMCAC Signature]
+        #region [HMAC Signature]
 
         public static string HmacSha256Digest(string message, string secret)
         {
@@ -164,7 +164,7 @@ namespace WDDiscoveryService.Helpers
 
         public static string GetUserPath()
         {
-           return System.Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+           return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         }
 
         public static string GetSecretID()
@@ -176,7 +176,7 @@ namespace WDDiscoveryService.Helpers
                 using (StreamReader r = new StreamReader(systemDataFilePath))
                 {
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    var dict = serializer.Deserialize<System.Collections.Generic.Dictionary<string,string>>(r.ReadToEnd());
+                    var dict = serializer.Deserialize<Dictionary<string,string>>(r.ReadToEnd());
                     secret = dict[SECRET_KEY];
                 }
             }
@@ -193,7 +193,7 @@ namespace WDDiscoveryService.Helpers
             {
                 try
                 {
-                    object val  = ((r["Value"])[0]);
+                    object val = r["Value"][0];
                     headerDictionary.Add(r["Key"],val.ToString());
                 }
                 catch (Exception)
@@ -209,9 +209,8 @@ namespace WDDiscoveryService.Helpers
         public static bool IsValidRequest(Nancy.RequestHeaders req, string body)
         {
             bool IsValid = false;
-            string secret = "";
             body = body.ToLower();
-            secret = GetSecretID();
+            string secret = GetSecretID();
             if (!String.IsNullOrEmpty(secret) && secret.Length == SECRET_LENGTH)
             {
                 Dictionary<string, string> headerDictionary = GetHeader(req);
